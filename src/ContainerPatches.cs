@@ -1,0 +1,3 @@
+namespace prinerix.ChestCategories;
+internal static class ContainerAwakePatch { }
+internal static class ContainerHoverTextPatch { }

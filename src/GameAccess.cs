@@ -1,0 +1,2 @@
+namespace prinerix.ChestCategories;
+internal static class GameAccess { internal static bool Ready => throw new System.NotImplementedException(); }

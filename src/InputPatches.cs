@@ -1,0 +1,3 @@
+namespace prinerix.ChestCategories;
+internal static class TextInputVisiblePatch { }
+internal static class ScrollWheelPatch { }

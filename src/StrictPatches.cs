@@ -1,0 +1,3 @@
+namespace prinerix.ChestCategories;
+internal static class StrictDropItemPatch { }
+internal static class StrictQuickMovePatch { }
