@@ -1,42 +1,19 @@
-// Stands in for the game: this program plays the host the plug-in runs in. It builds a small world
-// from the stand-ins in stubs/ (a player carrying a few items, named chests, the item database in
-// English and Spanish), loads the plug-in as the loader does and runs frames as the engine does,
-// one command from standard input at a time.
+// Stands in for the game: this program plays the host the plug-in runs in. It builds the small world
+// of World.cs, loads the plug-in as the loader does and runs frames as the engine does, one command
+// from standard input at a time, printing what the player sees.
 //
 //   dotnet run --project example -- <config folder> <world file>
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
-using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace prinerix.ChestCategories.Example;
 
 internal static class Program
 {
-    private const float Tick = 0.1f;
-    private const long PlayerId = 1001;
-    private const long NeighbourId = 2002;
-
-    // Spawn name, name token, English, Spanish, type, stack size.
-    private static readonly (string Prefab, string Token, string En, string Es, ItemType Type, int Stack)[] ItemTable =
-    {
-        ("Wood", "item_wood", "Wood", "Madera", ItemType.Material, 50),
-        ("Stone", "item_stone", "Stone", "Piedra", ItemType.Material, 50),
-        ("Coins", "item_coins", "Coins", "Monedas", ItemType.Material, 999),
-        ("RawMeat", "item_meat_raw", "Raw meat", "Carne cruda", ItemType.Material, 50),
-        ("MeadHealthMinor", "item_mead_hp_minor", "Minor healing mead", "Hidromiel curativo menor",
-            ItemType.Consumable, 10),
-        ("Club", "item_club", "Club", "Garrote", ItemType.OneHandedWeapon, 1),
-        ("CryptKey", "item_cryptkey", "Swamp key", "Llave del pantano", ItemType.None, 1),
-    };
-
-    private static readonly Dictionary<string, Container> Chests = new(StringComparer.OrdinalIgnoreCase);
-    private static Player _player;
-    private static InventoryGui _gui;
+    private static World _world;
 
     /// <summary>A command the world can't carry out, answered with one line.</summary>
     private sealed class Refused : Exception
@@ -52,23 +29,8 @@ internal static class Program
             return 2;
         }
 
-        BuildWorld(args[1]);
-        // One chest is already in the scene when the plug-in loads; the rest are built after.
-        AddChest("right", "$piece_chest", 6f, PlayerId);
-
-        Paths.ConfigPath = args[0];
-        Directory.CreateDirectory(args[0]);
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-
-        Container left = AddChest("left", "$piece_chest", 3f, PlayerId);
-        AddChest("vault", "$piece_chestprivate", 8f, NeighbourId).m_privacy = Container.PrivacySetting.Private;
-        AddChest("busy", "$piece_chest", 10f, NeighbourId).SetInUse(true);
-        AddChest("far", "$piece_chest", 40f, PlayerId);
-        Put(left.GetInventory(), "MeadHealthMinor", 2, 0, 0);
-        Put(left.GetInventory(), "Coins", 100, 1, 0);
-        Put(left.GetInventory(), "Stone", 15, 2, 0);
-        Put(left.GetInventory(), "Wood", 10, 4, 0);
-        Frame();
+        _world = new World(args[1]);
+        _world.Load(args[0]);
         Say("World: chests left (3 m), right (6 m), vault (8 m, private to another player), busy (10 m, " +
             "another player has it open), far (40 m). One command a line; quit or end of input ends.");
 
@@ -105,93 +67,8 @@ internal static class Program
             PrintChanges(before);
         }
 
-        SaveWorld(args[1]);
+        _world.Save(args[1]);
         return 0;
-    }
-
-    private static void BuildWorld(string worldFile)
-    {
-        Localization.instance = new Localization();
-        Localization.instance.m_translations["English"] = new Dictionary<string, string>();
-        Localization.instance.m_translations["Spanish"] = new Dictionary<string, string>();
-        Words("piece_chest", "Chest", "Baúl");
-        Words("piece_chestprivate", "Personal chest", "Baúl personal");
-        Words("piece_container_open", "Open", "Abrir");
-
-        ObjectDB.instance = new ObjectDB();
-        foreach (var row in ItemTable)
-        {
-            Words(row.Token, row.En, row.Es);
-            var prefab = new GameObject(row.Prefab);
-            ItemDrop.ItemData.SharedData shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_name = "$" + row.Token;
-            shared.m_itemType = row.Type;
-            shared.m_maxStackSize = row.Stack;
-            ObjectDB.instance.m_items.Add(prefab);
-        }
-
-        ZNet.instance = new ZNet { m_worldUID = 424242, m_uid = 5001 };
-        ZRoutedRpc.instance = new ZRoutedRpc();
-        ZoneSystem.instance = new ZoneSystem();
-        if (File.Exists(worldFile))
-        {
-            foreach (string key in File.ReadAllLines(worldFile).Where(l => l.Length > 0))
-            {
-                ZoneSystem.instance.SetGlobalKey(key);
-            }
-        }
-
-        _player = new GameObject("Player").AddComponent<Player>();
-        _player.m_playerID = PlayerId;
-        Player.m_localPlayer = _player;
-        _gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-
-        // Row 0 is the hotbar.
-        Inventory inventory = _player.GetInventory();
-        Put(inventory, "Club", 1, 0, 0).m_equipped = true;
-        Put(inventory, "MeadHealthMinor", 3, 1, 0);
-        Put(inventory, "RawMeat", 4, 0, 1);
-        Put(inventory, "Wood", 30, 2, 1);
-        Put(inventory, "Stone", 20, 5, 1);
-        Put(inventory, "Wood", 12, 7, 1);
-        Put(inventory, "Coins", 57, 6, 2);
-        Put(inventory, "CryptKey", 1, 3, 3);
-    }
-
-    private static void Words(string token, string english, string spanish)
-    {
-        Localization.instance.m_translations["English"][token] = english;
-        Localization.instance.m_translations["Spanish"][token] = spanish;
-    }
-
-    private static void SaveWorld(string worldFile)
-    {
-        File.WriteAllLines(worldFile, ZoneSystem.instance.m_globalKeysValues
-            .Select(pair => pair.Value.Length > 0 ? pair.Key + " " + pair.Value : pair.Key));
-    }
-
-    private static Container AddChest(string name, string token, float distance, long builder)
-    {
-        var chest = new GameObject(name);
-        chest.transform.position = new Vector3(distance, 0f, 0f);
-        chest.AddComponent<ZNetView>();
-        chest.AddComponent<Piece>().SetCreator(builder);
-        Container container = chest.AddComponent<Container>();
-        container.m_name = token;
-        Chests[name] = container;
-        return container;
-    }
-
-    private static ItemDrop.ItemData Put(Inventory inventory, string prefab, int stack, int x, int y)
-    {
-        GameObject drop = ObjectDB.instance.m_items.Find(p => p.name == prefab);
-        var item = new ItemDrop.ItemData
-        {
-            m_shared = drop.GetComponent<ItemDrop>().m_itemData.m_shared, m_dropPrefab = drop, m_stack = stack,
-        };
-        inventory.AddItem(item);
-        item.m_gridPos = new Vector2i(x, y);
-        return item;
     }
 
     private static void Run(string line)
@@ -202,47 +79,42 @@ internal static class Program
         switch (verb.ToLowerInvariant())
         {
             case "look":
-                _player.m_hovering = rest == "none" ? null : Chest(rest).gameObject;
-                Frame();
+                _world.Look(rest == "none" ? null : Chest(rest).name);
+                World.Frame();
                 break;
             case "press":
                 string[] keys = rest.Split('+');
-                PlayerLoop.Press(Key(keys[^1]), keys[..^1].Select(Modifier).ToArray());
-                Frame();
+                World.Press(Key(keys[^1]), keys[..^1].Select(Modifier).ToArray());
                 break;
             case "click":
                 Click(rest);
                 break;
             case "type":
-                PlayerLoop.Type(rest);
-                Frame();
+                World.Type(rest);
                 break;
             case "wait":
                 if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                 {
                     throw new Refused("wait takes seconds, e.g. wait 5");
                 }
-                for (float waited = 0f; waited < seconds; waited += Tick)
-                {
-                    Frame();
-                }
+                _world.Wait(seconds);
                 break;
             case "screen":
                 PrintScreen();
                 break;
             case "hover":
-                Container looked = _player.m_hovering != null ? _player.m_hovering.GetComponent<Container>() : null;
+                Container looked = _world.Player.m_hovering != null ? _world.Player.m_hovering.GetComponent<Container>() : null;
                 if (looked == null)
                 {
                     throw new Refused("you are not looking at a chest (look <chest>)");
                 }
-                Frame();
+                World.Frame();
                 Say("  " + looked.GetHoverText().Replace("\n", "\n  "));
                 break;
             case "inv":
                 // The inventory screen refreshes its grid (and the padlocks on it) like this.
-                _gui.m_playerGrid.UpdateInventory(_player.GetInventory(), _player, null);
-                List("your inventory", _player.GetInventory());
+                _world.Gui.m_playerGrid.UpdateInventory(_world.Player.GetInventory(), _world.Player, null);
+                List("your inventory", _world.Player.GetInventory());
                 break;
             case "chest":
                 List(Chest(rest).name, Chest(rest).GetInventory());
@@ -251,26 +123,26 @@ internal static class Program
                 Open(rest);
                 break;
             case "close":
-                _gui.Hide();
-                Frame();
+                _world.Gui.Hide();
+                World.Frame();
                 break;
             case "drag":
                 Inventory into = OpenChest().GetInventory();
                 ItemDrop.ItemData dragged = PlayerItem(rest);
-                Frame();
+                World.Frame();
                 Vector2i free = Slots(into).FirstOrDefault(s => into.GetItemAt(s.x, s.y) == null, new Vector2i(-1, -1));
                 if (free.x < 0)
                 {
                     throw new Refused("the chest is full");
                 }
-                _gui.m_containerGrid.DropItem(_gui.m_playerGrid, dragged, dragged.m_stack, free);
-                Frame();
+                _world.Gui.m_containerGrid.DropItem(_world.Gui.m_playerGrid, dragged, dragged.m_stack, free);
+                World.Frame();
                 break;
             case "shift":
                 OpenChest();
                 ItemDrop.ItemData moved = PlayerItem(rest);
-                _gui.OnSelectedItem(_gui.m_playerGrid, moved, moved.m_gridPos, InventoryGrid.Modifier.Move);
-                Frame();
+                _world.Gui.OnSelectedItem(_world.Gui.m_playerGrid, moved, moved.m_gridPos, InventoryGrid.Modifier.Move);
+                World.Frame();
                 break;
             case "middle":
                 Middle(Slot(rest));
@@ -281,7 +153,7 @@ internal static class Program
                     throw new Refused("languages: " + string.Join(", ", Localization.instance.m_translations.Keys));
                 }
                 Localization.instance.SetLanguage(rest);
-                Frame();
+                World.Frame();
                 break;
             default:
                 throw new Refused($"unknown command \"{verb}\" (look, press, click, type, wait, screen, hover, inv, " +
@@ -289,17 +161,15 @@ internal static class Program
         }
     }
 
-    private static void Frame() => PlayerLoop.Frame(Tick);
-
     private static void Say(string line) => System.Console.WriteLine(line);
 
     private static Container Chest(string name) =>
-        Chests.TryGetValue(name, out Container chest)
+        _world.Chests.TryGetValue(name, out Container chest)
             ? chest
-            : throw new Refused($"no chest named \"{name}\" ({string.Join(", ", Chests.Keys)})");
+            : throw new Refused($"no chest named \"{name}\" ({string.Join(", ", _world.Chests.Keys)})");
 
     private static Container OpenChest() =>
-        _gui.m_currentContainer ?? throw new Refused("no chest is open (open <chest>)");
+        _world.Gui.m_currentContainer ?? throw new Refused("no chest is open (open <chest>)");
 
     private static KeyCode Key(string name) =>
         Enum.TryParse(name, true, out KeyCode key) && Enum.IsDefined(key) && !char.IsDigit(name[0])
@@ -317,7 +187,7 @@ internal static class Program
     private static Vector2i Slot(string text)
     {
         string[] parts = text.Split(',');
-        Inventory inventory = _player.GetInventory();
+        Inventory inventory = _world.Player.GetInventory();
         if (parts.Length != 2 || !int.TryParse(parts[0], out int x) || !int.TryParse(parts[1], out int y)
             || x < 0 || y < 0 || x >= inventory.GetWidth() || y >= inventory.GetHeight())
         {
@@ -329,7 +199,7 @@ internal static class Program
     private static ItemDrop.ItemData PlayerItem(string text)
     {
         Vector2i slot = Slot(text);
-        return _player.GetInventory().GetItemAt(slot.x, slot.y)
+        return _world.Player.GetInventory().GetItemAt(slot.x, slot.y)
             ?? throw new Refused($"slot {slot} of your inventory is empty");
     }
 
@@ -355,20 +225,15 @@ internal static class Program
             rest = string.Join(" ", words[..^1]);
         }
 
-        List<GUI.Drawn> matches = PlayerLoop.Drawn
-            .Where(d => string.Equals(d.Text, rest, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (n < 1 || n > matches.Count)
+        if (!World.Click(rest, n))
         {
-            throw new Refused($"the screen shows \"{rest}\" {matches.Count} time(s) (see screen)");
+            throw new Refused($"the screen shows \"{rest}\" fewer than {n} time(s) (see screen)");
         }
-
-        PlayerLoop.Click(matches[n - 1].Screen.center);
-        Frame();
     }
 
     private static void PrintScreen()
     {
-        Frame();
+        World.Frame();
         foreach (GUI.Drawn drawn in PlayerLoop.Drawn)
         {
             string focus = drawn.Focused ? " <focus>" : "";
@@ -390,14 +255,14 @@ internal static class Program
             throw new Refused("someone else has that chest open");
         }
         if (chest != null && chest.m_privacy == Container.PrivacySetting.Private
-            && chest.GetComponent<Piece>().GetCreator() != PlayerId)
+            && chest.GetComponent<Piece>().GetCreator() != World.PlayerId)
         {
             throw new Refused("that chest is private");
         }
 
-        _gui.Hide();
-        _gui.Show(chest);
-        Frame();
+        _world.Gui.Hide();
+        _world.Gui.Show(chest);
+        World.Frame();
     }
 
     // The wheel click on a slot of the inventory screen, opened for it when it is closed.
@@ -406,24 +271,24 @@ internal static class Program
         bool opened = !InventoryGui.IsVisible();
         if (opened)
         {
-            _gui.Show(null);
+            _world.Gui.Show(null);
         }
-        Frame();
+        World.Frame();
 
-        Vector3 corner = _gui.m_playerGrid.m_elements.Find(e => e.m_pos.x == slot.x && e.m_pos.y == slot.y)
+        Vector3 corner = _world.Gui.m_playerGrid.m_elements.Find(e => e.m_pos.x == slot.x && e.m_pos.y == slot.y)
             .m_go.transform.position;
         PlayerLoop.MouseButton(2, new Vector2(corner.x + 32f, corner.y + 32f));
-        Frame();
+        World.Frame();
         if (opened)
         {
-            _gui.Hide();
+            _world.Gui.Hide();
         }
     }
 
     private static void List(string title, Inventory inventory)
     {
         Say($"  {title}:");
-        InventoryGrid grid = new[] { _gui.m_playerGrid, _gui.m_containerGrid }
+        InventoryGrid grid = new[] { _world.Gui.m_playerGrid, _world.Gui.m_containerGrid }
             .FirstOrDefault(g => g.GetInventory() == inventory);
         foreach (Vector2i slot in Slots(inventory))
         {
@@ -446,7 +311,7 @@ internal static class Program
         Localization.instance.Localize(item.m_shared.m_name) + " x" + stack;
 
     private static IEnumerable<(string Owner, Inventory Inventory)> Inventories() =>
-        new[] { ("you", _player.GetInventory()) }.Concat(Chests.Select(c => (c.Key, c.Value.GetInventory())));
+        new[] { ("you", _world.Player.GetInventory()) }.Concat(_world.Chests.Select(c => (c.Key, c.Value.GetInventory())));
 
     // Slot -> the item there and its stack, to tell what a command changed.
     private static Dictionary<string, (ItemDrop.ItemData Item, int Stack)> Snapshot()
