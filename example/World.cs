@@ -177,7 +177,7 @@ internal sealed class World : IDisposable
     internal static bool Click(string text, int n = 1)
     {
         List<GUI.Drawn> matches = PlayerLoop.Drawn
-            .Where(d => string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase)).ToList();
+            .Where(d => d.Text == text).ToList();
         if (n < 1 || n > matches.Count)
         {
             return false;
@@ -195,5 +195,5 @@ internal sealed class World : IDisposable
     }
 
     internal static bool Shows(string text) =>
-        PlayerLoop.Drawn.Any(d => string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase));
+        PlayerLoop.Drawn.Any(d => d.Text == text);
 }
