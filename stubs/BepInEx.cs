@@ -218,41 +218,18 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
-
-    public class LogEventArgs : EventArgs
-    {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
-        {
-            Data = data;
-            Level = level;
-            Source = source;
-        }
-
-        public object Data { get; }
-        public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
-
-        public override string ToString() => $"[{Level,-7}:{Source.SourceName,10}] {Data}";
-    }
-
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public string SourceName { get; }
 
-        public event EventHandler<LogEventArgs> LogEvent;
+        public void LogInfo(object data) => Log("Info", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogError(object data) => Log("Error", data);
 
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-
-        private void Log(LogLevel level, object data)
-        {
-            var args = new LogEventArgs(data, level, this);
-            System.Console.WriteLine(args.ToString());
-            LogEvent?.Invoke(this, args);
-        }
+        // One line each: "[Level  :    Source] text".
+        private void Log(string level, object data) =>
+            System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
     }
 }

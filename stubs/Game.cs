@@ -314,7 +314,6 @@ public class ZDO
         m_strings.TryGetValue(name, out string value) ? value : defaultValue;
 
     public void Set(string name, string value) => m_strings[name] = value;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 }
@@ -332,9 +331,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
-
-    // The object left the world (it was destroyed or unloaded).
-    public void ResetZDO() => m_zdo = null;
 }
 
 public class ZNet

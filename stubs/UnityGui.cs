@@ -11,12 +11,8 @@ namespace UnityEngine
     public enum EventType
     {
         MouseDown = 0,
-        MouseUp = 1,
         KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8,
         Used = 12,
     }
 
@@ -80,7 +76,6 @@ namespace UnityEngine
             fontStyle = other.fontStyle;
             alignment = other.alignment;
             wordWrap = other.wordWrap;
-            richText = other.richText;
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
         }
 
@@ -90,7 +85,6 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; }
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
     }
 

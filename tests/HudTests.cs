@@ -38,7 +38,7 @@ public class HudTests : InWorld
     private static void ClickXOf(string row)
     {
         float y = PlayerLoop.Drawn.First(d => d.Text == row).Screen.center.y;
-        GUI.Drawn x = PlayerLoop.Drawn.First(d => d.Text == "X" && d.Screen.yMin <= y && y <= d.Screen.yMax);
+        GUI.Drawn x = PlayerLoop.Drawn.First(d => d.Text == "X" && d.Screen.y <= y && y <= d.Screen.yMax);
         PlayerLoop.Click(x.Screen.center);
         World.Frame();
     }
