@@ -89,6 +89,9 @@ internal static class Program
             case "click":
                 Click(rest);
                 break;
+            case "wheel":
+                Wheel(rest);
+                break;
             case "type":
                 World.Type(rest);
                 break;
@@ -156,8 +159,8 @@ internal static class Program
                 World.Frame();
                 break;
             default:
-                throw new Refused($"unknown command \"{verb}\" (look, press, click, type, wait, screen, hover, inv, " +
-                                  "chest, open, close, drag, shift, middle, lang, quit)");
+                throw new Refused($"unknown command \"{verb}\" (look, press, click, wheel, type, wait, screen, hover, " +
+                                  "inv, chest, open, close, drag, shift, middle, lang, quit)");
         }
     }
 
@@ -214,9 +217,19 @@ internal static class Program
         }
     }
 
-    // "text [n]": the n-th control on screen showing that text.
+    // "text [n]": the n-th control on screen showing that text; "x,y": that point of the screen.
     private static void Click(string rest)
     {
+        string[] point = rest.Split(',');
+        if (point.Length == 2
+            && float.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+            && float.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+        {
+            PlayerLoop.Click(new Vector2(x, y));
+            World.Frame();
+            return;
+        }
+
         string[] words = rest.Split(' ');
         int n = 1;
         if (words.Length > 1 && int.TryParse(words[^1], out int given))
@@ -228,6 +241,21 @@ internal static class Program
         if (!World.Click(rest, n))
         {
             throw new Refused($"the screen shows \"{rest}\" fewer than {n} time(s) (see screen)");
+        }
+    }
+
+    // "text notches": the wheel turned over the control showing that text, positive downwards.
+    private static void Wheel(string rest)
+    {
+        int space = rest.LastIndexOf(' ');
+        if (space < 0 || !int.TryParse(rest[(space + 1)..], out int notches))
+        {
+            throw new Refused("wheel takes a text and notches, e.g. wheel Wood 5");
+        }
+
+        if (!World.Wheel(rest[..space], notches))
+        {
+            throw new Refused($"the screen does not show \"{rest[..space]}\" (see screen)");
         }
     }
 

@@ -1,7 +1,7 @@
 // Stands in for the game's world: the stand-ins in stubs/ put together as a small world (a player
 // carrying a few items, named chests, the item database in English and Spanish, the world's global
 // keys), with the plug-in loaded as the loader does and the player's hands and eyes: look, press,
-// click, type. Program reads these actions from standard input; the tests call them directly.
+// click, wheel, type. Program reads these actions from standard input; the tests call them directly.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -176,16 +176,36 @@ internal sealed class World : IDisposable
     // The n-th control on screen (from 1) showing that text; false when there is none.
     internal static bool Click(string text, int n = 1)
     {
-        List<GUI.Drawn> matches = PlayerLoop.Drawn
-            .Where(d => d.Text == text).ToList();
-        if (n < 1 || n > matches.Count)
+        if (!Find(text, n, out GUI.Drawn control))
         {
             return false;
         }
 
-        PlayerLoop.Click(matches[n - 1].Screen.center);
+        PlayerLoop.Click(control.Screen.center);
         Frame();
         return true;
+    }
+
+    // The wheel turned over the first control on screen showing that text; false when there is none.
+    internal static bool Wheel(string text, float notches)
+    {
+        if (!Find(text, 1, out GUI.Drawn control))
+        {
+            return false;
+        }
+
+        PlayerLoop.Wheel(control.Screen.center, notches);
+        Frame();
+        return true;
+    }
+
+    private static bool Find(string text, int n, out GUI.Drawn control)
+    {
+        List<GUI.Drawn> matches = PlayerLoop.Drawn
+            .Where(d => d.Text == text).ToList();
+        bool found = n >= 1 && n <= matches.Count;
+        control = found ? matches[n - 1] : default;
+        return found;
     }
 
     internal static void Type(string text)

@@ -1,10 +1,13 @@
 // Stand-in for BepInEx, the plug-in loader: the plug-in base class and attribute, its paths, its
-// configuration file (read from <ConfigPath>/<GUID>.cfg) and its logging (to standard output).
+// configuration file (<ConfigPath>/<GUID>.cfg, read at the start and written as settings are bound)
+// and its logging (to standard output).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -50,10 +53,15 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Every bound setting in the order it was bound: its section, key, description and value as text.
+        private readonly List<(string Section, string Key, string Description, string Value)> _bound =
+            new List<(string Section, string Key, string Description, string Value)>();
+        private readonly string _path;
 
         // "[Section]" lines open a section; "Key = value" lines inside it are the saved values.
         public ConfigFile(string configPath, bool saveOnInit)
         {
+            _path = configPath;
             if (!File.Exists(configPath))
             {
                 return;
@@ -93,8 +101,35 @@ namespace BepInEx.Configuration
                 }
             }
 
-            return new ConfigEntry<T>(configDescription.AcceptableValues, value);
+            var entry = new ConfigEntry<T>(configDescription.AcceptableValues, value);
+            _bound.Add((section, key, configDescription.Description, Format(entry.Value)));
+            Save();
+            return entry;
         }
+
+        // Each section once, each of its settings as its description in a "## " line, then "Key = value".
+        private void Save()
+        {
+            var text = new StringBuilder();
+            foreach (var section in _bound.GroupBy(setting => setting.Section))
+            {
+                text.Append('[').Append(section.Key).Append("]\n\n");
+                foreach (var setting in section)
+                {
+                    text.Append("## ").Append(setting.Description).Append('\n');
+                    text.Append(setting.Key).Append(" = ").Append(setting.Value).Append("\n\n");
+                }
+            }
+
+            File.WriteAllText(_path, text.ToString());
+        }
+
+        private static string Format(object value) => value switch
+        {
+            bool flag => flag ? "true" : "false",
+            IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
+            _ => value.ToString(),
+        };
 
         private static object Parse(string text, Type type)
         {

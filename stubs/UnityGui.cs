@@ -1,7 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (IMGUI). It is a renderer, so it draws nothing: it records
 // what each control shows, with its screen rectangle (through groups, scroll views and GUI.matrix),
 // and it takes input: a click makes the first button drawn under the point return true and focuses a
-// text field there, and typed text goes into the focused field.
+// text field there, typed text goes into the focused field, and the wheel over a scroll view scrolls it.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -12,6 +12,7 @@ namespace UnityEngine
     {
         MouseDown = 0,
         KeyDown = 4,
+        ScrollWheel = 6,
         Repaint = 7,
         Used = 12,
     }
@@ -26,6 +27,8 @@ namespace UnityEngine
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }
         public Vector2 mousePosition { get; set; }
+        // How far the wheel turned, in notches, positive downwards.
+        public Vector2 delta { get; set; }
 
         public void Use() => type = EventType.Used;
     }
@@ -152,9 +155,19 @@ namespace UnityEngine
 
         public static void EndGroup() => Areas.Pop();
 
-        // The content is moved by the scroll position and clipped to the view.
+        // The content is moved by the scroll position and clipped to the view. The wheel over the view
+        // scrolls it 80 a notch (two rows of the category list), between the top and the end of the content.
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
+            Event evt = Event.current;
+            if (evt.type == EventType.ScrollWheel && ToScreen(position, out bool visible).Contains(evt.mousePosition) && visible)
+            {
+                scrollPosition = new Vector2(
+                    Math.Clamp(scrollPosition.x + evt.delta.x * 80f, 0f, Math.Max(0f, viewRect.width - position.width)),
+                    Math.Clamp(scrollPosition.y + evt.delta.y * 80f, 0f, Math.Max(0f, viewRect.height - position.height)));
+                evt.Use();
+            }
+
             Area outer = Areas.Peek();
             var view = new Rect(outer.Origin.x + position.x, outer.Origin.y + position.y, position.width, position.height);
             Areas.Push(new Area
@@ -250,11 +263,11 @@ namespace UnityEngine
             return new Rect(min.x, min.y, max.x - min.x, max.y - min.y);
         }
 
-        // Only the Repaint pass is kept. A text drawn again right over itself (a drop shadow) is
-        // one thing on screen and is kept once, where it was drawn last.
+        // Only the Repaint pass is kept, and an empty label or box is nothing to see. A text drawn again
+        // right over itself (a drop shadow) is one thing on screen and is kept once, where it was drawn last.
         private static void Record(string kind, string text, Rect screen, bool visible, bool focused)
         {
-            if (Event.current.type != EventType.Repaint || !visible || (string.IsNullOrEmpty(text) && kind != "TextField"))
+            if (Event.current.type != EventType.Repaint || !visible || (string.IsNullOrEmpty(text) && kind != "TextField" && kind != "Button"))
             {
                 return;
             }

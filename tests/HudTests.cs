@@ -175,6 +175,23 @@ public class HudTests : InWorld
     }
 
     [Fact]
+    public void TheWheelBringsTheListsLastRowsIntoView()
+    {
+        World.Press(KeyCode.F7);
+        Assert.False(World.Shows("Other materials"));
+        Assert.True(World.Wheel("Wood", 5));
+        Assert.True(World.Click("Other materials"));
+        Assert.True(World.Shows("Type: Misc"));
+
+        World.Wheel("Other materials", -5);
+        World.Click("Wood");
+        World.Wheel("Blackwood", 1);
+        ClickXOf("YggdrasilWood");
+        Assert.True(World.Shows("YggdrasilWood: taken out of the category"));
+        Assert.DoesNotContain("YggdrasilWood", Block("wood"));
+    }
+
+    [Fact]
     public void TheXOnARuleRowRemovesAPatternOrAType()
     {
         ChestTag.Set(Left, "potions");
