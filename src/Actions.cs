@@ -15,7 +15,7 @@ namespace prinerix.ChestCategories
     /// </summary>
     internal static Container? HoveredStorage(Player? player)
     {
-      var hovered = player.GetHoverObject();
+      var hovered = player?.GetHoverObject();
       var container = hovered != null
         ? hovered.GetComponentInParent<Container>()
         : null;

@@ -319,7 +319,7 @@ public class Plugin : BaseUnityPlugin
             return;
         }
 
-        Actions.CycleHoveredChest(backwards || (cycle && !CategoryHud.Available));
+        Actions.CycleHoveredChest(backwards);
     }
 
     // Whether our keys are allowed right now.
