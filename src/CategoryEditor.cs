@@ -114,15 +114,15 @@ namespace prinerix.ChestCategories
             if (clean.Length == 0) return null;
             var existing = new List<string>();
             foreach (var category in categories) existing.Add(category.Id);
-            var category2 = new Category
+            var created = new Category
             {
                 Id = MakeId(clean, existing),
                 NameEs = clean,
                 NameEn = clean,
                 Color = NextColor(categories)
             };
-            categories.Add(category2);
-            return category2;
+            categories.Add(created);
+            return created;
         }
 
         internal static bool Remove(List<Category> categories, string id)

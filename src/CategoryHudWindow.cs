@@ -779,8 +779,8 @@ internal sealed class CategoryHudWindow : MonoBehaviour
     private void DrawItemRow(Category category, CatalogEntry entry, Rect rect)
     {
         // True when the catalogue says this category owns the item, exactly or through a rule.
-        bool see = ReferenceEquals(entry.Category, category);
-        GUI.Box(rect, GUIContent.none, see ? HudStyle.SlotOn : HudStyle.Slot);
+        bool inThisCategory = ReferenceEquals(entry.Category, category);
+        GUI.Box(rect, GUIContent.none, inThisCategory ? HudStyle.SlotOn : HudStyle.Slot);
 
         HudStyle.SlotIcon(new Rect(rect.x + 5f, rect.y + 2f, rect.height - 4f, rect.height - 4f), entry.Icon);
 
@@ -793,7 +793,7 @@ internal sealed class CategoryHudWindow : MonoBehaviour
         // rule), or the other category that owns it.
         var where = new Rect(rect.x + half, rect.y, half - 14f, rect.height);
         var saved = GUI.contentColor;
-        if (see)
+        if (inThisCategory)
         {
             GUI.contentColor = HudStyle.GoldBright;
             HudStyle.Shadowed(where, entry.Exact ? Text.InThisCategory : Text.InThisCategoryByRule, HudStyle.PlainRight);
