@@ -161,7 +161,7 @@ namespace prinerix.ChestCategories
             string value;
             // The key contains no space, since SetGlobalKey splits the key from its value at the
             // first space.
-            return zones.GetGlobalKey("prinerix_chestcategories", out value) ? value : null;
+            return zones.GetGlobalKey(SharedCodec.KeyName, out value) ? value : null;
         }
 
         // Adopt the world's list. The local file is rewritten with it, after
@@ -262,20 +262,19 @@ namespace prinerix.ChestCategories
             string encoded = SharedCodec.Encode(revision, CategoryFile.SerializeBody(Loaded));
             // Global keys travel in the world's saved state and to every client, so a store larger
             // than this is kept off the key.
-            const int limit = 60000;
-            if (encoded.Length > limit)
+            if (encoded.Length > SharedCodec.MaxValueLength)
             {
                 if (_sharedTooBigVersion != Version)
                 {
                     _sharedTooBigVersion = Version;
                     Plugin.Log.LogWarning(string.Format("The category list is too big to share ({0} characters; " +
-                        "the limit is {1}); it stays on this game only.", encoded.Length, limit));
+                        "the limit is {1}); it stays on this game only.", encoded.Length, SharedCodec.MaxValueLength));
                 }
                 return;
             }
 
             // Key and value in one string, separated by the single space.
-            zones.SetGlobalKey("prinerix_chestcategories " + encoded);
+            zones.SetGlobalKey(SharedCodec.KeyName + " " + encoded);
             _sharedMine = encoded;
             _sharedPending = true;
             _sharedPublishedAt = UnityEngine.Time.unscaledTime;

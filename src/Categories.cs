@@ -84,8 +84,7 @@ namespace prinerix.ChestCategories
 
         internal static void Initialize()
         {
-            _path = Path.Combine(Paths.ConfigPath,
-                "prinerix.ChestCategories.categories.txt");
+            _path = Path.Combine(Paths.ConfigPath, CategoryDefaults.FileName);
 
             // A missing file is created from the defaults; a failure here only logs, and Load then
             // falls back to the built-in list because the read fails.
@@ -475,7 +474,7 @@ namespace prinerix.ChestCategories
             _lastLoadProblems = problems.Count;
             foreach (string problem in problems)
             {
-                Plugin.Log.LogWarning("prinerix.ChestCategories.categories.txt: " + problem);
+                Plugin.Log.LogWarning(CategoryDefaults.FileName + ": " + problem);
             }
             // Unknown types are only reported; the category keeps them, since they cannot match
             // any item in this game version.
@@ -507,7 +506,7 @@ namespace prinerix.ChestCategories
                 {
                     if (!known.Contains(type))
                     {
-                        Plugin.Log.LogWarning("prinerix.ChestCategories.categories.txt: [" + category.Id +
+                        Plugin.Log.LogWarning(CategoryDefaults.FileName + ": [" + category.Id +
                             "] type '" + type + "' is not an item type of this game version");
                     }
                 }

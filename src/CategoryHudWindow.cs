@@ -457,7 +457,7 @@ internal sealed class CategoryHudWindow : MonoBehaviour
                 && (evt.keyCode == KeyCode.Return || evt.keyCode == KeyCode.KeypadEnter)
                 && GUI.GetNameOfFocusedControl() == "newname";
             GUI.SetNextControlName("newname");
-            _newName = GUI.TextField(field, _newName, 40, HudStyle.Field);
+            _newName = GUI.TextField(field, _newName, CategoryEditor.MaxNameLength, HudStyle.Field);
             // Focus is requested after the field is declared with its name, and only once, so the
             // caret lands there when the row opens without stealing focus back on later passes.
             if (_focusNewName)
@@ -556,8 +556,8 @@ internal sealed class CategoryHudWindow : MonoBehaviour
         float fieldWidth = (width - 12f) / 2f;
         HudStyle.Shadowed(new Rect(2f, 0f, fieldWidth, 20f), Text.NameSpanish, HudStyle.Small);
         HudStyle.Shadowed(new Rect(fieldWidth + 14f, 0f, fieldWidth, 20f), Text.NameEnglish, HudStyle.Small);
-        _nameEs = GUI.TextField(new Rect(0f, 22f, fieldWidth, 34f), _nameEs, 40, HudStyle.Field);
-        _nameEn = GUI.TextField(new Rect(fieldWidth + 12f, 22f, fieldWidth, 34f), _nameEn, 40, HudStyle.Field);
+        _nameEs = GUI.TextField(new Rect(0f, 22f, fieldWidth, 34f), _nameEs, CategoryEditor.MaxNameLength, HudStyle.Field);
+        _nameEn = GUI.TextField(new Rect(fieldWidth + 12f, 22f, fieldWidth, 34f), _nameEn, CategoryEditor.MaxNameLength, HudStyle.Field);
 
         if (GUI.Button(new Rect(0f, 64f, 180f, 32f), Text.SaveNames, HudStyle.Button))
         {
