@@ -1,8 +1,4 @@
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
-using Component = UnityEngine.Component;
-using Object = UnityEngine.Object;
 
 namespace prinerix.ChestCategories
 {
@@ -16,16 +12,12 @@ namespace prinerix.ChestCategories
         /// Input stays blocked through the frame after closing, so the click or key that closed the
         /// overlay cannot also reach the game.
         /// </summary>
-        internal static bool Blocking => IsOpen
-            || Time.frameCount <= _blockUntilFrame;
+        internal static bool Blocking => IsOpen || Time.frameCount <= _blockUntilFrame;
         private static int _blockUntilFrame = -1;
-        internal static void Open(
-            Container chest)
+        internal static void Open(Container chest)
         {
             // A second Open while one chest is shown is ignored rather than switching chests.
-            if (!Available
-                || Window == null
-                || IsOpen)
+            if (!Available || Window == null || IsOpen)
             {
                 return;
             }
@@ -40,8 +32,7 @@ namespace prinerix.ChestCategories
             }
             catch (System.Exception err)
             {
-                Plugin.Log.LogError(
-                    $"The category HUD could not open: {err}");
+                Plugin.Log.LogError($"The category HUD could not open: {err}");
                 Close();
             }
         }
@@ -53,8 +44,7 @@ namespace prinerix.ChestCategories
             }
             IsOpen = false;
             Chest = null;
-            _blockUntilFrame =
-                Time.frameCount + 1;
+            _blockUntilFrame = Time.frameCount + 1;
             if (Window != null)
             {
                 Window.enabled = false;
