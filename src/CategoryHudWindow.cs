@@ -406,7 +406,7 @@ internal sealed class CategoryHudWindow : MonoBehaviour
             ? new Color(0.45f, 0.40f, 0.34f, 1f)
             : Categories.ColorOf(category, HudStyle.Dim);
         HudStyle.Fill(rect, colour);
-        HudStyle.Border(rect, new Color(0.07f, 0.045f, 0.03f, 0.95f), 2f);
+        HudStyle.Border(rect, HudStyle.Edge, 2f);
         HudStyle.Fill(new Rect(rect.x + 2f, rect.y + 2f, rect.width - 4f, 2f), new Color(1f, 1f, 1f, 0.22f));
     }
 
@@ -614,7 +614,7 @@ internal sealed class CategoryHudWindow : MonoBehaviour
 
             // The swatch shows the colour as passed through Tame, not the raw palette value.
             HudStyle.Fill(swatch, Categories.Tame(colour));
-            HudStyle.Border(swatch, new Color(0.07f, 0.045f, 0.03f, 0.95f), 2f);
+            HudStyle.Border(swatch, HudStyle.Edge, 2f);
             HudStyle.Fill(new Rect(swatch.x + 2f, swatch.y + 2f, swatch.width - 4f, 3f), new Color(1f, 1f, 1f, 0.20f));
 
             if (GUI.Button(swatch, GUIContent.none, HudStyle.Row))

@@ -11,7 +11,7 @@ internal static class HudStyle
 {
     private static readonly Color Wood = new Color(0.15f, 0.10f, 0.065f, 0.96f);
     private static readonly Color WoodLight = new Color(0.27f, 0.19f, 0.12f, 0.96f);
-    private static readonly Color Edge = new Color(0.07f, 0.045f, 0.03f, 0.95f);
+    internal static readonly Color Edge = new Color(0.07f, 0.045f, 0.03f, 0.95f);
     private static readonly Color Gold = new Color(0.85f, 0.70f, 0.42f, 1f);
     private static readonly Color GoldDark = new Color(0.55f, 0.42f, 0.22f, 1f);
 
