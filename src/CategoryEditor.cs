@@ -6,7 +6,7 @@ using System.Text;
 namespace prinerix.ChestCategories
 {
     // Edición pura de la lista de categorías: nombres, identificadores y asignaciones.
-    // Sin Unity, sin guiutils ni Player; el panel IMGUI solo pinta y delega aquí.
+    // Sin Unity, sin GUI ni Player; el panel IMGUI solo pinta y delega aquí.
     // The whole editing model of the HUD (names, ids and assignments), with no engine
     // dependency: the IMGUI panel only draws and delegates every decision in here.
     internal static class CategoryEditor

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace prinerix.ChestCategories
 {
-    // Formato del archivo de categorías (categories.txt), sin Unity ni guiutils: solo texto.
+    // Formato del archivo de categorías (categories.txt), sin Unity ni GUI: solo texto.
     // Pure text parsing and serialization of the category file, with no Unity dependency.
     internal static class CategoryFile
     {
