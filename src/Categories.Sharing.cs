@@ -158,8 +158,6 @@ namespace prinerix.ChestCategories
         private static string StoreValue(ZoneSystem zones)
         {
             string value;
-            // The key contains no space, since SetGlobalKey splits the key from its value at the
-            // first space.
             return zones.GetGlobalKey(SharedCodec.KeyName, out value) ? value : null;
         }
 
